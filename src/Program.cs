@@ -73,7 +73,8 @@ internal sealed class Station:Form
  /// </summary>
  async Task<string> PostCloud(Dictionary<string,string> cfg,string action,string body)
  {
-  Uri uri=new Uri("https://client.label-portal.example/remote-print/station/"+cfg["scope"]+"/"+action);
+  // DALLABEX_CLOUD, when set, points the station at another base address of the cloud service.
+  Uri uri=new Uri((Environment.GetEnvironmentVariable("DALLABEX_CLOUD")??"https://client.label-portal.example")+"/remote-print/station/"+cfg["scope"]+"/"+action);
   HttpWebRequest request=(HttpWebRequest)WebRequest.Create(uri);request.Method="POST";request.AllowAutoRedirect=false;request.ContentType="application/json";
   request.Headers["X-IxmeTec-Receiver"]=cfg["key"];
   byte[] payload=Encoding.UTF8.GetBytes(body);request.ContentLength=payload.Length;
