@@ -258,7 +258,7 @@ internal sealed class Station:Form
    }
    res.StatusCode=404;
   }
-  catch(Exception e){res.StatusCode=400;try{byte[] bytes=Encoding.UTF8.GetBytes(json.Serialize(new{error=e.Message}));res.OutputStream.Write(bytes,0,bytes.Length);}catch(IOException){}}
+  catch(Exception e){try{res.StatusCode=400;byte[] bytes=Encoding.UTF8.GetBytes(json.Serialize(new{error=e.Message}));res.OutputStream.Write(bytes,0,bytes.Length);}catch(Exception){}}
   finally{res.Close();}
  }
  /// <summary>

@@ -47,19 +47,20 @@ public sealed class StationTests:IDisposable
  /// The media of the newest CUPS job on the queue, e.g. Custom.100x75mm.
  /// </summary>
  static string Media(string queue){return Regex.Match(Sh("ipptool -tv ipp://localhost/jobs/"+Jobs(queue).Max()+" get-job-attributes.test"),@"media \(keyword\) = (\S+)").Groups[1].Value;}
- async Task<(int status,string body,HttpResponseMessage res)> Call(string path,string body="{}",string token=null,string host="127.0.0.1:17843",string origin="https://client.label-portal.example",string method="POST",string type="application/json",bool chunked=false)
+ async Task<(int status,string body,HttpResponseMessage res)> Call(string path,string body="{}",string token=null,string host="127.0.0.1:17843",string origin="https://client.label-portal.example",string method="POST",string type="application/json",bool chunked=false,CancellationToken cancel=default)
  {
   var req=new HttpRequestMessage(new HttpMethod(method),"http://127.0.0.1:17843"+path){Content=method=="POST"?new StringContent(body,Encoding.UTF8,type):null};
   req.Headers.Host=host;req.Headers.Add("Origin",origin);if(token!=null)req.Headers.Add("X-IxmeTec-Station",token);req.Headers.TransferEncodingChunked=chunked;
-  var res=await http.SendAsync(req);return ((int)res.StatusCode,await res.Content.ReadAsStringAsync(),res);
+  var res=await http.SendAsync(req,cancel);return ((int)res.StatusCode,await res.Content.ReadAsStringAsync(),res);
  }
  /// <summary>
- /// Calls while answering the dialog that the call opens: Tab Return is Yes, Return alone the default No.
+ /// Calls while answering the dialog that the call opens: Tab Return is Yes, Return alone the default No. What happens
+ /// meanwhile runs while the dialog is open.
  /// </summary>
- async Task<(int status,string body,HttpResponseMessage res)> Asked(bool yes,string path,string body,string token=null)
+ async Task<(int status,string body,HttpResponseMessage res)> Asked(bool yes,string path,string body,string token=null,Action meanwhile=null,CancellationToken cancel=default)
  {
-  var call=Call(path,body,token);string window="";
-  await Task.Run(()=>{Until(()=>(window=Sh("xdotool search --onlyvisible --name '^DallaBex$' | head -1"))!="");Sh("xdotool key --window "+window+(yes?" Tab Return":" Return"));});
+  var call=Call(path,body,token,cancel:cancel);string window="";
+  await Task.Run(()=>{Until(()=>(window=Sh("xdotool search --onlyvisible --name '^DallaBex$' | head -1"))!="");meanwhile?.Invoke();Sh("xdotool key --window "+window+(yes?" Tab Return":" Return"));});
   return await call;
  }
  void Register(){Directory.CreateDirectory(Path.Combine(ScopeDir,"jobs"));File.WriteAllText(Path.Combine(ScopeDir,"key"),Receiver);}
@@ -74,6 +75,9 @@ public sealed class StationTests:IDisposable
  {
   Assert.Equal("{\"token\":\""+Token+"\"}",(await Asked(true,"/pair","{}")).body);
   Assert.Equal(403,(await Asked(false,"/pair","{}")).status);
+  // A caller that leaves while the dialog is open does not end the station.
+  var leave=new CancellationTokenSource();await Assert.ThrowsAnyAsync<OperationCanceledException>(()=>Asked(true,"/pair","{}",meanwhile:leave.Cancel,cancel:leave.Token));
+  Assert.Equal(200,(await Call("/printers",token:Token)).status);
  }
  [Fact] public async Task PrintersListsTheQueuesForTheTokenAlone()
  {
