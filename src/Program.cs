@@ -239,9 +239,11 @@ internal sealed class Station:Form
     // key. Any thrown message becomes a 400 JSON error.
     if(!Enumerable.Contains(printers,requested["printer"])||requested.Count!=4||!Regex.IsMatch(requested["scope"],"^[0-9a-f]{64}$")||!Regex.IsMatch(requested["key"],"^[0-9a-f]{64}$"))throw new Exception("יש לבחור מדפסת זמינה");
     // Refuses to replace the config while a receipt is pending, so that outcome can still be
-    // reported under the old config.
+    // reported under the old config. The poll loop runs while the dialog is open, so the check is
+    // repeated after it, where a held printLock means a cloud job is still printing.
     if(receiver!=null&&receiver.ContainsKey("receipt"))throw new Exception("ממתין לאישור עבודה קודמת");
     if(MessageBox.Show("לאפשר הדפסת מדבקות מרחוק גם כשהדפדפן סגור? השיוך הקודם במחשב יוחלף. "+requested["printer"],Text,MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2,MessageBoxOptions.DefaultDesktopOnly)!=DialogResult.Yes){res.StatusCode=403;return;}
+    if(receiver!=null&&receiver.ContainsKey("receipt")||printLock.CurrentCount==0)throw new Exception("ממתין לאישור עבודה קודמת");
     // Saved before the swap; the poll loop's reference check then treats the new object as a
     // different config.
     Persist(requested);receiver=requested;await Reply(res,new{ok=true});return;

@@ -134,7 +134,8 @@ public sealed class StationTests:IDisposable
   Register();await Asked(true,"/enable-remote",Remote(),Token);DateTime saved=File.GetLastWriteTimeUtc(CloudFile);
   // A folder where the receipts file belongs makes the cloud fail to record a receipt.
   string receipts=Path.Combine(ScopeDir,"receipts");Directory.CreateDirectory(receipts);
-  Queue("j1");Until(()=>File.GetLastWriteTimeUtc(CloudFile)>saved);
+  // The poll loop runs while the dialog is open; a receipt left pending then refuses the new config as well.
+  Assert.Equal(400,(await Asked(true,"/enable-remote",Remote(),Token,()=>{Queue("j1");Until(()=>File.GetLastWriteTimeUtc(CloudFile)>saved);})).status);
   var pending=await Call("/enable-remote",Remote(),Token);Assert.Equal(400,pending.status);Assert.Contains("\"error\"",pending.body);
   Directory.Delete(receipts);Queue("j2");Until(()=>Receipts==Receipt("j1","CONFIRMED")+Receipt("j2","CONFIRMED"));
   File.Delete(Path.Combine(ScopeDir,"key"));Until(()=>!File.Exists(CloudFile));
