@@ -125,7 +125,7 @@ internal sealed class Station:Form
       await PostCloud(cfg,"receipt",cfg["receipt"]);
       if(receiver==cfg){cfg.Remove("receipt");Persist(cfg);}
      }
-     if(receiver==cfg && Enumerable.Contains(Enumerable.Cast<string>(PrinterSettings.InstalledPrinters),cfg["printer"]))
+     if(receiver==cfg && PrinterSettings.InstalledPrinters.Cast<string>().Contains(cfg["printer"]))
      {
       string requested=await PostCloud(cfg,"poll","{}");
       Dictionary<string,string> job=json.Deserialize<Dictionary<string,string>>(requested);
@@ -220,7 +220,7 @@ internal sealed class Station:Form
    res.Headers["Access-Control-Allow-Headers"]="Content-Type,X-IxmeTec-Station";res.Headers["Access-Control-Allow-Methods"]="POST,OPTIONS";
    if(req.HttpMethod=="OPTIONS"){res.StatusCode=204;return;}
    // A body of unknown length reports -1 and is rejected, as is anything over 24,000,000 bytes.
-   if(req.HttpMethod!="POST"||(req.ContentType??"").StartsWith("application/json")==false||req.ContentLength64<0||req.ContentLength64>24000000){res.StatusCode=400;return;}
+   if(req.HttpMethod!="POST"||!(req.ContentType??"").StartsWith("application/json")||req.ContentLength64<0||req.ContentLength64>24000000){res.StatusCode=400;return;}
    // Pairing needs no token. The dialog defaults to No, and only Yes returns the token.
    if(req.Url.AbsolutePath=="/pair")
    {
@@ -229,7 +229,7 @@ internal sealed class Station:Form
    }
    // Every route below requires the paired token in this header.
    if(req.Headers["X-IxmeTec-Station"]!=token){res.StatusCode=403;return;}
-   var printers=Enumerable.ToArray(Enumerable.Cast<string>(PrinterSettings.InstalledPrinters));
+   var printers=PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
    if(req.Url.AbsolutePath=="/printers"){await Reply(res,new{printers=printers});return;}
    if(req.Url.AbsolutePath=="/enable-remote")
    {
@@ -237,7 +237,7 @@ internal sealed class Station:Form
     Dictionary<string,string> requested=json.Deserialize<Dictionary<string,string>>(requestedJson);
     // Needs exactly four entries, an installed printer, and 64-character lowercase hex scope and
     // key. Any thrown message becomes a 400 JSON error.
-    if(!Enumerable.Contains(printers,requested["printer"])||requested.Count!=4||!Regex.IsMatch(requested["scope"],"^[0-9a-f]{64}$")||!Regex.IsMatch(requested["key"],"^[0-9a-f]{64}$"))throw new Exception("יש לבחור מדפסת זמינה");
+    if(!printers.Contains(requested["printer"])||requested.Count!=4||!Regex.IsMatch(requested["scope"],"^[0-9a-f]{64}$")||!Regex.IsMatch(requested["key"],"^[0-9a-f]{64}$"))throw new Exception("יש לבחור מדפסת זמינה");
     // Refuses to replace the config while a receipt is pending, so that outcome can still be
     // reported under the old config. The poll loop runs while the dialog is open, so the check is
     // repeated after it, where a held printLock means a cloud job is still printing.
@@ -253,7 +253,7 @@ internal sealed class Station:Form
     string requestedJson;using(StreamReader reader=new StreamReader(req.InputStream,Encoding.UTF8))requestedJson=await reader.ReadToEndAsync();
     Dictionary<string,string> job=json.Deserialize<Dictionary<string,string>>(requestedJson);
     // Only the printer is checked here; missing "html" or "profile" keys throw later in Print.
-    if(!Enumerable.Contains(printers,job["printer"]))throw new Exception("המדפסת שנבחרה אינה זמינה בעמדה");
+    if(!printers.Contains(job["printer"]))throw new Exception("המדפסת שנבחרה אינה זמינה בעמדה");
     await SendToPrinter(job);
     await Reply(res,new{ok=true});
     return;
@@ -308,7 +308,7 @@ internal sealed class Station:Form
    settings.MarginTop=settings.MarginBottom=settings.MarginLeft=settings.MarginRight=0;string profile=job["profile"];bool a4=profile=="a4_8";
    // Sizes are in inches, mm / 25.4. Profile a4_8 gives 210×297 mm, thermal_100x75 gives 100×75
    // mm, and any other profile gives 100×150 mm, which is 3.94×5.91 in.
-   settings.MediaSize=CoreWebView2PrintMediaSize.Custom;settings.PageWidth=(a4?210:100)/25.4;settings.PageHeight=((a4?297:(profile=="thermal_100x75"?75:150)))/25.4;
+   settings.MediaSize=CoreWebView2PrintMediaSize.Custom;settings.PageWidth=(a4?210:100)/25.4;settings.PageHeight=(a4?297:profile=="thermal_100x75"?75:150)/25.4;
    CoreWebView2PrintStatus status=await core.PrintAsync(settings);
    // Any status other than Succeeded fails the job with that status name.
    if(status!=CoreWebView2PrintStatus.Succeeded)throw new Exception("המדפסת לא קיבלה את העבודה: "+status);
