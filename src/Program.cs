@@ -27,8 +27,8 @@ using Microsoft.Web.WebView2.WinForms;
 internal sealed class Station:Form
 {
  /// <summary>
- /// Compared with each request's Host header; it must agree with the listener prefix registered in
- /// the Shown handler.
+ /// Compared with each request's Host header; the Shown handler registers the listener prefix from
+ /// it.
  /// </summary>
  const string Host="127.0.0.1:17843";
  /// <summary>
@@ -196,7 +196,7 @@ internal sealed class Station:Form
     // Two GUIDs in "N" format give a 64-hex-character token, created once and reused on later
     // runs.
     if(!File.Exists(keyFile))File.WriteAllText(keyFile,Guid.NewGuid().ToString("N")+Guid.NewGuid().ToString("N"));token=File.ReadAllText(keyFile);
-    server.Prefixes.Add("http://127.0.0.1:17843/");server.Start();
+    server.Prefixes.Add("http://"+Host+"/");server.Start();
     tray.Icon=SystemIcons.Application;tray.Text=Text;tray.ContextMenu=new ContextMenu(new[]{new MenuItem("Exit",delegate{Close();})});tray.Visible=true;
     // The cloud loop starts without being awaited and runs alongside the request loop.
     ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;Task cloud=ReceiveCloud();
