@@ -293,10 +293,10 @@ internal sealed class Station:Form
   // Each job gets a fresh random URL that the handler below serves from memory, so the page is
   // never fetched from the network.
   var core=view.CoreWebView2;string html=job["html"];string url="https://label.invalid/"+Guid.NewGuid().ToString("N");TaskCompletionSource<bool> loaded=new TaskCompletionSource<bool>();
-  EventHandler<CoreWebView2WebResourceRequestedEventArgs> blocked=delegate(object s,CoreWebView2WebResourceRequestedEventArgs e)
+  EventHandler<CoreWebView2WebResourceRequestedEventArgs> serveLabel=delegate(object s,CoreWebView2WebResourceRequestedEventArgs e)
   {if(e.Request.Uri==url)e.Response=core.Environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(html)),200,"OK","Content-Type: text/html; charset=utf-8\r\nContent-Security-Policy: default-src 'none'; img-src data:; style-src 'unsafe-inline'; font-src data:");};
   EventHandler<CoreWebView2NavigationCompletedEventArgs> done=delegate(object s,CoreWebView2NavigationCompletedEventArgs e){loaded.TrySetResult(e.IsSuccess);};
-  core.WebResourceRequested+=blocked;core.NavigationCompleted+=done;
+  core.WebResourceRequested+=serveLabel;core.NavigationCompleted+=done;
   try
   {
    core.Navigate(url);
@@ -313,6 +313,6 @@ internal sealed class Station:Form
    // Any status other than Succeeded fails the job with that status name.
    if(status!=CoreWebView2PrintStatus.Succeeded)throw new Exception("המדפסת לא קיבלה את העבודה: "+status);
   }
-  finally{core.WebResourceRequested-=blocked;core.NavigationCompleted-=done;}
+  finally{core.WebResourceRequested-=serveLabel;core.NavigationCompleted-=done;}
  }
 }
