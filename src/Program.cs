@@ -127,8 +127,7 @@ internal sealed class Station:Form
      }
      if(receiver==cfg && PrinterSettings.InstalledPrinters.Cast<string>().Contains(cfg["printer"]))
      {
-      string requested=await PostCloud(cfg,"poll","{}");
-      Dictionary<string,string> job=json.Deserialize<Dictionary<string,string>>(requested);
+      Dictionary<string,string> job=json.Deserialize<Dictionary<string,string>>(await PostCloud(cfg,"poll","{}"));
       // An empty "job" means nothing is queued. A reply missing a key throws and is reported as a
       // print-queue problem.
       if(receiver==cfg && !string.IsNullOrEmpty(job["job"]))
@@ -199,8 +198,8 @@ internal sealed class Station:Form
     server.Prefixes.Add("http://"+Host+"/");server.Start();
     tray.Icon=SystemIcons.Application;tray.Text=Text;tray.ContextMenu=new ContextMenu(new[]{new MenuItem("Exit",delegate{Close();})});tray.Visible=true;
     // The cloud loop starts without being awaited and runs alongside the request loop.
-    ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;Task cloud=ReceiveCloud();
-    while(server.IsListening){HttpListenerContext ctx=await server.GetContextAsync();await HandleRequest(ctx);}
+    ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;_=ReceiveCloud();
+    while(server.IsListening)await HandleRequest(await server.GetContextAsync());
    }
    catch(Exception e){if(!IsDisposed)MessageBox.Show(e.Message,Text);Close();}
   };
@@ -302,8 +301,7 @@ internal sealed class Station:Form
    core.Navigate(url);
    // Loading gets 20 seconds; a timeout or a failed navigation throws.
    Task waitLoad=await Task.WhenAny(loaded.Task,Task.Delay(20000));
-   bool ok=waitLoad==loaded.Task && await loaded.Task;
-   if(!ok)throw new Exception("טעינת המדבקה נכשלה");
+   if(waitLoad!=loaded.Task||!await loaded.Task)throw new Exception("טעינת המדבקה נכשלה");
    CoreWebView2PrintSettings settings=core.Environment.CreatePrintSettings();settings.PrinterName=job["printer"];settings.ShouldPrintBackgrounds=true;settings.ShouldPrintHeaderAndFooter=false;
    settings.MarginTop=settings.MarginBottom=settings.MarginLeft=settings.MarginRight=0;string profile=job["profile"];bool a4=profile=="a4_8";
    // Sizes are in inches, mm / 25.4. Profile a4_8 gives 210×297 mm, thermal_100x75 gives 100×75
