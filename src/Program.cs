@@ -219,7 +219,7 @@ internal sealed class Station:Form
    res.Headers["Access-Control-Allow-Headers"]="Content-Type,X-IxmeTec-Station";res.Headers["Access-Control-Allow-Methods"]="POST,OPTIONS";
    if(req.HttpMethod=="OPTIONS"){res.StatusCode=204;return;}
    // A body of unknown length reports -1 and is rejected, as is anything over 24,000,000 bytes.
-   if(req.HttpMethod!="POST"||!(req.ContentType??"").StartsWith("application/json")||req.ContentLength64<0||req.ContentLength64>24000000){res.StatusCode=400;return;}
+   if(req.HttpMethod!="POST"||!(req.ContentType??"").StartsWith("application/json")||req.ContentLength64<0||req.ContentLength64>json.MaxJsonLength){res.StatusCode=400;return;}
    // Pairing needs no token. The dialog defaults to No, and only Yes returns the token.
    if(req.Url.AbsolutePath=="/pair")
    {
